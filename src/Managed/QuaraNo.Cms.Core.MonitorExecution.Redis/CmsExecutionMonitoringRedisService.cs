@@ -25,9 +25,8 @@ namespace QuaraNo.Cms.MonitorExecution.Redis
             RedisMessageBrokerSettings settings) : base(monitorLogger, logger)
         {
             Settings = settings;
-            var endspoints = $"{settings.Hostname}:{settings.Port}";
             var configurationOptions = new ConfigurationOptions();
-            configurationOptions.EndPoints.Add(endspoints);
+            configurationOptions.EndPoints.Add($"{settings.Hostname}:{settings.Port}");
             configurationOptions.AbortOnConnectFail = settings.AbortOnConnectFail.GetValueOrDefault();
             configurationOptions.ConnectTimeout = settings.ConnectTimeout ?? 5000;
             configurationOptions.Ssl = settings.SSL.GetValueOrDefault();
